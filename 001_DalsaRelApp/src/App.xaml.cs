@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Windows;
+using DalsaRel.Core;
+
+namespace DalsaRel.App;
+/// <summary>
+/// App.xaml 的互動邏輯
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>
+    /// Nothing in this file reads or sets this flag.
+    /// </summary>
+    public static bool RestartRequested { get; set; }
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        DispatcherUnhandledException += (_, args) =>
+        {
+            LogError(args.Exception);
+            MessageBox.Show(args.Exception.Message, Loc.T("app.unexpectedError"),
+                MessageBoxButton.OK, MessageBoxImage.Error);
+            // Marking the exception handled keeps the app running after the dialog, so an
+            // unexpected error does not end the process.
+            args.Handled = true;
+        };
+    }
+
+    /// <summary>追加一筆錯誤到設定資料夾的 errores.log（最佳努力：寫入失敗就算了）。</summary>
+    public static void LogError(Exception ex)
+    {
+        try
+        {
+            // The settings folder may not exist yet, and the log append needs it to.
+            Directory.CreateDirectory(SettingsStore.Folder);
+            File.AppendAllText(Path.Combine(SettingsStore.Folder, "errores.log"),
+                $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {ex}{Environment.NewLine}{Environment.NewLine}");
+        }
+        catch (Exception) { /* best effort */ }
+    }
+}
