@@ -50,7 +50,7 @@ internal static class Installation
         try
         {
             // A failure here is logged and the remaining steps still run.
-            ShellIntegration.Unregister(keepShortcuts: true);
+            ShellIntegration.Unregister();
         }
         catch (Exception ex)
         {

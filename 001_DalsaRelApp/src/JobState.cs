@@ -3,6 +3,6 @@ using DalsaRel.Core;
 namespace DalsaRel.App;
 
 /// <summary>
-/// Jobs move from Pending toward one of the final states Done, Failed or Canceled.
+/// Jobs move from Pending toward one of the final states Done, Failed or Cancelled.
 /// </summary>
-public enum JobState { Pending, Queued, Running, Done, Failed, Canceled }
+public enum JobState { Pending, Analyzing, Converting, Done, Failed, Cancelled }

@@ -53,7 +53,7 @@ public static class Options
         O(VideoCodec.DnxHr, "opt.video.dnxhr"),
         O(VideoCodec.Ffv1, "opt.video.ffv1"),
         O(VideoCodec.Gif, "opt.video.gif"),
-        O(VideoCodec.Webp, "opt.video.webp"),
+        O(VideoCodec.WebP, "opt.video.webp"),
         O(VideoCodec.Copy, "opt.video.copy"),
     ];
 
@@ -77,7 +77,7 @@ public static class Options
     [
         O(ImageFormat.Jpg, "opt.image.jpg"),
         O(ImageFormat.Png, "opt.image.png"),
-        O(ImageFormat.Webp, "opt.image.webp"),
+        O(ImageFormat.WebP, "opt.image.webp"),
         O(ImageFormat.Avif, "opt.image.avif"),
         O(ImageFormat.Jxl, "opt.image.jxl"),
         O(ImageFormat.Tiff, "opt.image.tiff"),
@@ -178,7 +178,7 @@ public static class Options
     public static IReadOnlyList<Option<HdrMode>> HdrModes { get; } =
     [
         O(HdrMode.Auto, "opt.hdr.auto"),
-        O(HdrMode.Sdr, "opt.hdr.sdr"),
+        O(HdrMode.ToneMap, "opt.hdr.sdr"),
     ];
 
     public static IReadOnlyList<Option<int>> AudioBitrates { get; } =

@@ -29,6 +29,9 @@ internal static class NativeMethods
     /// <summary>Sent with no item data — "rediscover everything".</summary>
     public const int SHCNE_ASSOCCHANGED = 0x08000000;
 
+    /// <summary>The items are ID lists; with no items, nothing is passed.</summary>
+    public const uint SHCNF_IDLIST = 0;
+
     [DllImport("shell32.dll", EntryPoint = "SHChangeNotify")]
     public static extern void SHChangeNotify(int wEventId, uint uFlags, nint dwItem1, nint dwItem2);
 
@@ -264,7 +267,7 @@ public static class Program
                 return 0;
             }
 
-            ShellIntegration.Unregister(silent: true);
+            ShellIntegration.Unregister();
             return 0;
         }
         catch (Exception e)

@@ -684,7 +684,7 @@ public static class CommandBuilder
         {
             return p.ImageFormat switch
             {
-                ImageFormat.Jpeg or ImageFormat.Pdf or ImageFormat.Webp
+                ImageFormat.Jpg or ImageFormat.WebP or ImageFormat.Avif or ImageFormat.Jxl
                     => Loc.T("quality.image", q),
                 _ => Loc.T("quality.lossless"),
             };

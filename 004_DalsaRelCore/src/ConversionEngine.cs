@@ -17,7 +17,7 @@ public sealed class ConversionEngine(string ffmpeg, Func<Task<HardwareCaps>> har
         string input,
         Preset preset,
         MediaInfo? info,
-        string outputFolder,
+        string? outputFolder,
         IProgress<ConversionUpdate>? progress,
         CancellationToken ct)
     {

@@ -63,9 +63,3 @@ public enum ImageFormat
     Gif = 9,
     Ico = 10
 }
-
-public enum OutputLocation
-{
-    SameAsInput = 0,
-    CustomFolder = 1
-}
