@@ -202,7 +202,7 @@ public sealed class ConversionEngine(string ffmpeg, Func<Task<HardwareCaps>> har
         return string.Join(" · ", parts);
     }
 
-    private static long TryLength(string path)
+    internal static long TryLength(string path)
     {
         try
         {
@@ -217,7 +217,7 @@ public sealed class ConversionEngine(string ffmpeg, Func<Task<HardwareCaps>> har
         }
     }
 
-    private static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try
         {

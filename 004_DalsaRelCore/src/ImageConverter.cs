@@ -17,7 +17,7 @@ public static class ImageConverter
         var original = preset.ImageFormat == ImageFormat.Original;
         var ext = original ? Path.GetExtension(input).TrimStart('.').ToLowerInvariant() : preset.Extension;
         var output = OutputPaths.Reserve(input, ext, outputFolder);
-        var inputBytes = File.Exists(input) ? new FileInfo(input).Length : 0;
+        var inputBytes = ConversionEngine.TryLength(input);
         try
         {
             var format = await Task.Run(() => Convert(input, preset, output, original, ct), ct).ConfigureAwait(false);
@@ -29,17 +29,17 @@ public static class ImageConverter
                 OutputPath = output,
                 Encoder = "ImageMagick " + format.ToString().ToUpperInvariant(),
                 InputBytes = inputBytes,
-                OutputBytes = new FileInfo(output).Length,
+                OutputBytes = ConversionEngine.TryLength(output),
             };
         }
         catch (OperationCanceledException)
         {
-            TryDelete(output);
+            ConversionEngine.TryDelete(output);
             return new ConversionResult { Canceled = true, Error = Loc.T("status.canceled"), InputBytes = inputBytes };
         }
         catch (MagickException e)
         {
-            TryDelete(output);
+            ConversionEngine.TryDelete(output);
             throw new ConversionException(Loc.T("error.imageUnreadable"), e.Message);
         }
         finally
@@ -85,11 +85,5 @@ public static class ImageConverter
         ct.ThrowIfCancellationRequested();
         image.Write(output);
         return format;
-    }
-
-    private static void TryDelete(string path)
-    {
-        try { File.Delete(path); }
-        catch (Exception) { }
     }
 }
