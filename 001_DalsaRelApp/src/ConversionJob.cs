@@ -47,6 +47,8 @@ public sealed class ConversionJob : ObservableObject
     public CancellationTokenSource Cts { get; set; }
     /// <summary>La tarea de conversión en ejecución (sincronización al reintentar).</summary>
     public Task RunningTask { get; set; }
+    /// <summary>The folder its run writes into; null writes beside the file.</summary>
+    public string? OutputFolder { get; set; }
 
     // --- Estado enlazado ---
 

@@ -50,6 +50,8 @@ public partial class ConverterWindow : Window
         AudioCodecLabel.Text = Loc.T("conv.audioCodec");
         ImageFormatLabel.Text = Loc.T("conv.imageFormat");
         SpeedLabel.Text = Loc.T("conv.speed");
+        QualityLabel.Text = Loc.T("conv.quality");
+        UseGpuCheck.Content = Loc.T("conv.useGpu");
         ResolutionLabel.Text = Loc.T("conv.resolution");
         ImageSizeLabel.Text = Loc.T("conv.imageSize");
         ScaleLabel.Text = Loc.T("conv.scale");
@@ -58,6 +60,7 @@ public partial class ConverterWindow : Window
         HdrLabel.Text = Loc.T("conv.hdr");
         AudioBitrateLabel.Text = Loc.T("conv.audioBitrate");
         ExtensionLabel.Text = Loc.T("conv.extension");
+        ExtraArgsLabel.Text = Loc.T("conv.extraArgs");
         ShowInMenuCheck.Content = Loc.T("conv.showInMenu");
         DeleteButton.Content = Loc.T("conv.delete");
         SaveButton.Content = Loc.T("conv.save");
@@ -88,6 +91,8 @@ public partial class ConverterWindow : Window
         Show(AudioCodecRow, kind != PresetKind.Image);
         Show(ImageFormatRow, kind == PresetKind.Image);
         Show(SpeedRow, kind == PresetKind.Video);
+        Show(QualityRow, kind != PresetKind.Audio);
+        Show(UseGpuCheck, kind == PresetKind.Video);
         Show(ResolutionRow, kind == PresetKind.Video);
         Show(ImageSizeRow, kind == PresetKind.Image);
         Show(ScaleRow, kind != PresetKind.Audio);
@@ -97,6 +102,16 @@ public partial class ConverterWindow : Window
         Show(AudioBitrateRow, kind != PresetKind.Image);
         // An image's extension follows its format.
         Show(ExtensionRow, kind != PresetKind.Image);
+        Show(ExtraArgsRow, kind != PresetKind.Image);
+        QualityText.Text = CommandBuilder.DescribeQuality(_edit);
+    }
+
+    /// <summary>Describes the quality as the slider moves.</summary>
+    private void OnQualityChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        if (_loading || _edit is null) return;
+        _edit.Quality = (int)e.NewValue;
+        QualityText.Text = CommandBuilder.DescribeQuality(_edit);
     }
 
     private static void Show(UIElement row, bool visible) => row.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;

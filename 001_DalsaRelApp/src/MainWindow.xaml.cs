@@ -18,7 +18,8 @@ public partial class MainWindow : Window
 {
     private readonly AppSettings _settings;
     private readonly string? _ffmpeg;
-    private readonly HardwareCaps? _cachedHardware;
+    private readonly HardwareService _hardware;
+    private HardwareCaps? _cachedHardware;
     private readonly ConversionEngine _engine;
     private readonly ListCollectionView _presets;
     private readonly CancellationTokenSource _closing = new();
@@ -26,6 +27,9 @@ public partial class MainWindow : Window
     /// <summary>Jobs the convert button (or --preset) asked to run that have not started yet.</summary>
     private readonly List<ConversionJob> _waiting = [];
     private PreparedUpdate? _readyUpdate;
+
+    /// <summary>The files of the converter dialog that is open or about to open; null when none is.</summary>
+    private List<string>? _converterPaths;
 
     /// <summary>The rows of the queue.</summary>
     public ObservableCollection<ConversionJob> Jobs { get; } = [];
@@ -45,8 +49,8 @@ public partial class MainWindow : Window
         _cachedHardware = _ffmpeg is not null && _settings.HardwareCache?.Matches(_ffmpeg) == true
             ? new HardwareCaps(_settings.HardwareCache.Encoders)
             : null;
-        var hardware = new HardwareService(_ffmpeg ?? "", _cachedHardware);
-        _engine = new ConversionEngine(_ffmpeg ?? "", hardware.GetAsync, () => _settings.Gpu);
+        _hardware = new HardwareService(_ffmpeg ?? "", _cachedHardware);
+        _engine = new ConversionEngine(_ffmpeg ?? "", GetHardwareAsync, () => _settings.Gpu);
 
         // The row buttons live in a template, so their texts come from resources.
         Resources["RetryText"] = Loc.T("job.retry");
@@ -86,6 +90,21 @@ public partial class MainWindow : Window
 
     private Preset? SelectedPreset => PresetBox.SelectedItem as Preset;
 
+    /// <summary>The engine's GPU check; a fresh detection is kept in the settings, as renconv --hw keeps it.</summary>
+    private async Task<HardwareCaps> GetHardwareAsync()
+    {
+        var caps = await _hardware.GetAsync();
+        Dispatcher.Invoke(() =>
+        {
+            if (_cachedHardware is not null || _ffmpeg is null) return;
+            _cachedHardware = caps;
+            _settings.HardwareCache = HardwareCache.From(_ffmpeg, caps);
+            Save();
+            UpdateAdvanced();
+        });
+        return caps;
+    }
+
     private void SetTexts()
     {
         AddButton.Content = Loc.T("main.add");
@@ -111,20 +130,18 @@ public partial class MainWindow : Window
 
     // --- Start commands -------------------------------------------------------------------
 
-    /// <summary>Takes the launches a second start forwarded, and brings the window forward.</summary>
+    /// <summary>Brings the window forward, then takes the launches a second start forwarded.</summary>
     internal void ReceiveForwarded(SingleInstance.Server server)
     {
-        var any = false;
-        while (server.TryDequeue(out var args))
-        {
-            HandleCommand(LaunchCommand.Parse(args));
-            any = true;
-        }
-        if (!any) return;
+        var commands = new List<LaunchCommand>();
+        while (server.TryDequeue(out var args)) commands.Add(LaunchCommand.Parse(args));
+        if (commands.Count == 0) return;
 
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         // Windows may refuse the foreground to a background process; the taskbar flashes then.
         if (!Activate()) NativeMethods.Flash(this);
+        // Before any dialog opens: a converter dialog waits for its OK.
+        foreach (var cmd in commands) HandleCommand(cmd);
     }
 
     /// <summary>Files with --preset start at once; with --add they go through the converter window.</summary>
@@ -132,18 +149,25 @@ public partial class MainWindow : Window
     {
         if (cmd.Paths.Count == 0) return;
 
-        if (cmd.PresetId is { } id)
+        if (cmd.AutoStart)
         {
-            var preset = _settings.Presets.FirstOrDefault(p => p.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
+            var preset = _settings.Presets.FirstOrDefault(p => p.Id.Equals(cmd.PresetId, StringComparison.OrdinalIgnoreCase));
             var jobs = AddFiles(cmd.Paths, preset ?? SelectedPreset);
             // An unknown id (a preset deleted since the menu was written) only queues the files.
             if (preset is not null) Run(jobs);
         }
         else if (cmd.ShowAllFormats)
         {
+            // "More..." on several files starts once per file: later files join the same dialog.
+            if (_converterPaths is not null)
+            {
+                _converterPaths.AddRange(cmd.Paths);
+                return;
+            }
+            _converterPaths = [.. cmd.Paths];
             // The dialog needs a shown owner, so an early forwarded command waits for the window.
-            if (IsLoaded) OpenConverter(cmd.Paths);
-            else ContentRendered += (_, _) => OpenConverter(cmd.Paths);
+            if (IsLoaded) OpenConverter();
+            else ContentRendered += (_, _) => OpenConverter();
         }
         else
         {
@@ -151,10 +175,12 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OpenConverter(List<string> paths)
+    private void OpenConverter()
     {
         var dialog = new ConverterWindow(_settings, SelectedPreset) { Owner = this };
         var ok = dialog.ShowDialog() == true;
+        var paths = _converterPaths!;
+        _converterPaths = null;
         if (dialog.PresetsChanged)
         {
             var id = SelectedPreset?.Id ?? _settings.LastPresetId;
@@ -200,10 +226,20 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Run(IEnumerable<ConversionJob> jobs)
+    /// <summary>Queues the jobs with this run's output folder; a cancelled folder question starts nothing.</summary>
+    private void Run(IReadOnlyCollection<ConversionJob> jobs)
     {
+        if (jobs.Count == 0) return;
+        var folder = _settings.ResolveOutputFolder();
+        // A custom folder left empty means "ask each time": the answer holds for this run only.
+        if (folder is null && _settings.OutputLocation == OutputLocation.CustomFolder)
+        {
+            folder = PickFolder();
+            if (folder is null) return;
+        }
         foreach (var job in jobs)
         {
+            job.OutputFolder = folder;
             if (!_waiting.Contains(job)) _waiting.Add(job);
         }
         Pump();
@@ -249,7 +285,7 @@ public partial class MainWindow : Window
                 job.StatusText = u.Text;
             });
             var result = await _engine.ConvertAsync(job.InputPath, job.Preset, job.ProbeError is null ? info : null,
-                _settings.ResolveOutputFolder(), progress, cts.Token);
+                job.OutputFolder, progress, cts.Token);
 
             if (result.Success)
             {
@@ -436,10 +472,16 @@ public partial class MainWindow : Window
 
     private void OnChooseFolder(object sender, RoutedEventArgs e)
     {
-        var dialog = new OpenFolderDialog { InitialDirectory = _settings.CustomOutputFolder };
-        if (dialog.ShowDialog(this) != true) return;
-        _settings.CustomOutputFolder = dialog.FolderName;
+        if (PickFolder() is not { } folder) return;
+        _settings.CustomOutputFolder = folder;
         _settings.OutputLocation = OutputLocation.CustomFolder;
+    }
+
+    /// <summary>The folder picker; null when cancelled.</summary>
+    private string? PickFolder()
+    {
+        var dialog = new OpenFolderDialog { InitialDirectory = _settings.CustomOutputFolder };
+        return dialog.ShowDialog(this) == true ? dialog.FolderName : null;
     }
 
     private void OnContextMenuClick(object sender, RoutedEventArgs e)
@@ -507,6 +549,8 @@ public partial class MainWindow : Window
             if (prepared is null || _closing.IsCancellationRequested) return;
             _readyUpdate = prepared;
             UpdateText.Text = Loc.T("main.updateReady", prepared.Version.ToString(3));
+            // The release notes in the user's language, when the manifest has some.
+            UpdateText.ToolTip = string.IsNullOrWhiteSpace(prepared.Notes) ? null : prepared.Notes;
             UpdatePanel.Visibility = Visibility.Visible;
         }
         catch (Exception)
