@@ -96,9 +96,12 @@ internal static class Installation
         // comparison with the install folder.
         bool freshInstall = string.Equals(AppContext.BaseDirectory.TrimEnd('\\'),
             InstallLayout.InstallDir, StringComparison.OrdinalIgnoreCase);
+        if (!quiet)
+            MessageBox.Show(Loc.T("uninstall.done"), "DalsaRel", MessageBoxButton.OK, MessageBoxImage.Information);
         if (freshInstall)
         {
-            // Un proceso aparte borra la carpeta cuando el ejecutable ya no está abierto.
+            // Un proceso aparte borra la carpeta cuando el ejecutable ya no está abierto; el
+            // mensaje va antes, así este proceso termina en cuanto arranca la limpieza.
             var cleanup = new ProcessStartInfo("cmd.exe",
                 $"/c ping 127.0.0.1 -n 4 > nul & rmdir /s /q \"{AppContext.BaseDirectory.TrimEnd('\\')}\"")
             {
@@ -109,8 +112,6 @@ internal static class Installation
             Process.Start(cleanup);
         }
 
-        if (!quiet)
-            MessageBox.Show(Loc.T("uninstall.done"), "DalsaRel", MessageBoxButton.OK, MessageBoxImage.Information);
         return 0;
     }
 }

@@ -401,9 +401,9 @@ internal static class SingleInstance
                                 await pipe.CopyToAsync(buffer, CancellationToken.None);
 
                                 var args = JsonSerializer.Deserialize<string[]>(buffer.ToArray());
-                                // Null or empty arrays are dropped. An empty relaunch would carry
-                                // no request.
-                                if (args is { Length: > 0 })
+                                // Only null is dropped. An empty launch carries no files but
+                                // still brings the running window forward.
+                                if (args is not null)
                                 {
                                     _queue.Enqueue(args);
                                     MessageArrived?.Invoke();

@@ -6,11 +6,18 @@ internal class Program
     {
         Console.OutputEncoding = System.Text.Encoding.UTF8;
         try { return await Cli.RunAsync(args); }
-        catch (ArgumentException ex)
+        catch (Exception ex) when (ex is ArgumentException or FormatException)
         {
             Console.Error.WriteLine("Error: " + ex.Message);
             return 2;
         }
+        catch (ConversionException ex)
+        {
+            Console.Error.WriteLine("Error: " + ex.Message);
+            return 1;
+        }
+        // Ctrl+C: files still waiting for a slot or being probed end here; the run exits with 1.
+        catch (OperationCanceledException) { return 1; }
     }
 }
 
@@ -56,8 +63,8 @@ internal static class Cli
                 // do not move the output folder.
                 case "-o" or "--out": outDir = Path.GetFullPath(Val()); break;
                 // Parsed with the invariant culture so the number does not depend on the user's
-                // locale; a non-numeric value throws FormatException, which is not an
-                // ArgumentException and escapes Main.
+                // locale; a non-numeric value throws FormatException, which Main reports as a
+                // usage error.
                 case "--jobs" or "-j": parallel = int.Parse(Val(), System.Globalization.CultureInfo.InvariantCulture); break;
                 case "--gpu": gpu = Enum.Parse<GpuVendor>(Val(), true); break;
                 case "--print": printCommand = true; break;
@@ -177,7 +184,7 @@ internal static class Cli
         async Task ConvertOne(string input)
         {
             // Waiting is cancellable, so queued files not yet started end with
-            // OperationCanceledException from WhenAll rather than a CANCEL line.
+            // OperationCanceledException from WhenAll, which Main turns into exit code 1.
             await gate.WaitAsync(cts.Token);
             try
             {

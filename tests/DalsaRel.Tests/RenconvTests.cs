@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 using DalsaRel.Core;
 
@@ -155,6 +156,30 @@ public class RenconvTests : TestMedia
     }
 
     [Fact]
+    public void Cancel_WithFilesWaitingForASlot_ReportsCancelAndExits1()
+    {
+        var a = Clip("in/a.mp4", 20);
+        File.Copy(a, PathOf("in/b.mp4"));
+        File.Copy(a, PathOf("in/c.mp4"));
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { typeof(Cli).Assembly.Location, "--ffmpeg", Ffmpeg, "-p", "mp4-av1", "-j", "1", "-o", PathOf("out"), a, PathOf("in/b.mp4"), PathOf("in/c.mp4") })
+            start.ArgumentList.Add(arg);
+        using var renconv = Process.Start(start)!;
+        var stdout = renconv.StandardOutput.ReadToEndAsync();
+        var stderr = renconv.StandardError.ReadToEndAsync();
+
+        // The first output is reserved once its probe is done, so Ctrl+C lands mid-conversion.
+        SpinWait.SpinUntil(() => Directory.Exists(PathOf("out")) && Directory.EnumerateFiles(PathOf("out")).Any(), TimeSpan.FromSeconds(60));
+        Process.Start("sh", ["-c", $"kill -INT {renconv.Id}"])!.WaitForExit();
+        renconv.WaitForExit();
+
+        Assert.Equal(1, renconv.ExitCode);
+        Assert.Equal("CANCEL a.mp4: Cancelled", stdout.Result.Trim());
+        Assert.Equal("", stderr.Result);
+        Assert.Empty(Directory.EnumerateFiles(PathOf("out")));
+    }
+
+    [Fact]
     public void Print_ShowsFfmpegCommand_OrImageSteps()
     {
         var clip = Clip("a.mp4");
@@ -166,6 +191,12 @@ public class RenconvTests : TestMedia
 
         var image = Renconv("--print", "-p", "img-png", "x.jpg");
         Assert.Contains("ImageMagick: read → straighten → PNG", image.Out);
+
+        var junk = PathOf("junk.mp4");
+        File.WriteAllText(junk, "not media");
+        var bad = Renconv("--ffmpeg", Ffmpeg, "--print", "-p", "mp4-h264", junk);
+        Assert.Equal(1, bad.Code);
+        Assert.Equal("Error: The file is not a media file or it is damaged.", bad.Out.Trim());
     }
 
     [Fact]
@@ -177,6 +208,9 @@ public class RenconvTests : TestMedia
         Assert.Contains("Error: unknown preset", unknown.Out);
         Assert.Equal(2, Renconv("--ffmpeg", Ffmpeg, clip, "-p").Code);
         Assert.Equal(2, Renconv("--ffmpeg", Ffmpeg, "-p", "mp4-h264").Code);
+        var badNumber = Renconv("--ffmpeg", Ffmpeg, "-p", "mp4-h264", "-j", "abc", clip);
+        Assert.Equal(2, badNumber.Code);
+        Assert.StartsWith("Error: ", badNumber.Out);
         Assert.Equal(3, Renconv("-p", "mp4-h264", clip).Code);
     }
 }
