@@ -548,7 +548,7 @@ public partial class MainWindow : Window
             var prepared = await UpdateChecker.PrepareAsync(manifest, _closing.Token);
             if (prepared is null || _closing.IsCancellationRequested) return;
             _readyUpdate = prepared;
-            UpdateText.Text = Loc.T("main.updateReady", prepared.Version.ToString(3));
+            UpdateText.Text = Loc.T("main.updateReady", prepared.Version.ToString(prepared.Version.Build < 0 ? 2 : 3));
             // The release notes in the user's language, when the manifest has some.
             UpdateText.ToolTip = string.IsNullOrWhiteSpace(prepared.Notes) ? null : prepared.Notes;
             UpdatePanel.Visibility = Visibility.Visible;

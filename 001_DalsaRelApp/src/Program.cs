@@ -331,7 +331,7 @@ internal static class SingleInstance
         private readonly System.Collections.Concurrent.ConcurrentQueue<string[]> _queue = new();
 
         /// <summary>
-        /// Relay started for every connection handled in the background. Without this, Stop()
+        /// Accepts and relays under way, each counted from before its accept. Without this, Stop()
         /// would see an empty queue while an already-accepted final message is still in flight.
         /// </summary>
         private int _inFlight;
@@ -357,6 +357,9 @@ internal static class SingleInstance
             while (!token.IsCancellationRequested)
             {
                 NamedPipeServerStream? connection = null;
+                // Counted before the accept, so Stop also waits for a client that has just
+                // connected but whose relay has not started yet.
+                Interlocked.Increment(ref _inFlight);
                 try
                 {
                     // The maximum number of instances lets a new instance be created while earlier
@@ -373,6 +376,7 @@ internal static class SingleInstance
                 }
                 catch (OperationCanceledException)
                 {
+                    Interlocked.Decrement(ref _inFlight);
                     connection?.Dispose();
                     return;
                 }
@@ -380,6 +384,7 @@ internal static class SingleInstance
                 {
                     // Typically a failure to create the pipe instance in the gap between
                     // dispose and the next call — back off and re-create.
+                    Interlocked.Decrement(ref _inFlight);
                     connection?.Dispose();
                     await Task.Delay(250, CancellationToken.None);
                     continue;
@@ -387,7 +392,6 @@ internal static class SingleInstance
 
                 // Each connection is read on its own task, so the loop can wait for the next
                 // client right away.
-                Interlocked.Increment(ref _inFlight);
                 var current = connection;
                 _ = Task.Run(
                         async () =>

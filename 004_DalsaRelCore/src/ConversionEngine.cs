@@ -59,9 +59,9 @@ public sealed class ConversionEngine(string ffmpeg, Func<Task<HardwareCaps>> har
         var encoder = "";
         try
         {
-            const int MaxAttempts = 5;
-            // Each retry turns off exactly one feature, in the order subtitles, GPU, tone mapping,
-            // audio copy, video copy; five attempts can cover all of them.
+            const int MaxAttempts = 6;
+            // Each retry turns off exactly one feature, the first still on of subtitles, GPU, tone
+            // mapping, audio copy, video copy; six attempts are the first run and one per feature.
             for (var attempt = 0; attempt < MaxAttempts; attempt++)
             {
                 var cmd = CommandBuilder.Build(preset, info, input, output, hw, vendor, options);

@@ -40,8 +40,8 @@ public sealed record UpdateManifest(Version Version, string Notes, UpdateFile? I
                     ?? "";
         var package = Entry(root, "package", location);
         // The package base is read even if Entry rejected the package block, so PackageBase can be
-        // set while Package is null.
-        var base_ = root.TryGetProperty("package", out var block) && block.TryGetProperty("base", out var baseId) ? baseId.GetString() ?? "" : "";
+        // set while Package is null; a block that is not an object has no base.
+        var base_ = root.TryGetProperty("package", out var block) && block.ValueKind is JsonValueKind.Object && block.TryGetProperty("base", out var baseId) ? baseId.GetString() ?? "" : "";
         return new UpdateManifest(version, notes.Trim(), Entry(root, "installer", location), package, base_);
 
         static UpdateFile? Entry(JsonElement root, string name, Uri? location)
@@ -153,7 +153,7 @@ public static class UpdateChecker
         var small = manifest.Package is not null && base_.Length > 0 && manifest.PackageBase == base_;
         var file = small ? manifest.Package : manifest.Installer;
         if (file is null) return null;
-        var version = manifest.Version.ToString(3);
+        var version = manifest.Version.ToString(manifest.Version.Build < 0 ? 2 : 3);
         var path = Path.Combine(InstallLayout.UpdatesDir, small ? $"DalsaRel-{version}.zip" : $"DalsaRel-Instalador-{version}.exe");
         // Cleaning runs before the download so only the target file and its .part survive from
         // earlier versions.
@@ -229,8 +229,9 @@ public static class UpdateChecker
         if (!await HashMatchesAsync(part, file.Sha256, ct).ConfigureAwait(false))
         {
             File.Delete(part);
-            // Recording the hash stops retrying the same bad file on every check.
-            Reject(file.Sha256); // no se vuelve a bajar lo mismo
+            // Recording the hash stops retrying the same bad file on every check; a resumed
+            // download may only have a bad leftover .part, so it is retried from byte 0 instead.
+            if (start == 0) Reject(file.Sha256); // no se vuelve a bajar lo mismo
             return false;
         }
         // The final name appears only after the hash matches, so a file under that name is always

@@ -76,6 +76,7 @@ public class UpdateTests : TestMedia
         Assert.Null(m.Package);
         Assert.Equal("b1", m.PackageBase);
         Assert.Null(UpdateManifest.Parse("""{ "version": "soon" }"""));
+        Assert.Null(UpdateManifest.Parse("""{ "version": "2.1.0", "package": null }""")!.Package);
     }
 
     [Fact]
@@ -111,5 +112,10 @@ public class UpdateTests : TestMedia
         Assert.Null(await UpdateChecker.PrepareAsync(Manifest(1, "bad.exe", Sha(good)), CancellationToken.None));
         Assert.Null(await UpdateChecker.PrepareAsync(Manifest(1, "bad.exe", Sha(good)), CancellationToken.None));
         Assert.Single(_requests, "/bad.exe");
+
+        // A two-part version is a valid manifest version too.
+        _files["/two.exe"] = [4, 5, 6];
+        var twoPart = new UpdateManifest(new Version(9999, 1), "", new UpdateFile(_root + "two.exe", Sha([4, 5, 6]), 0), null, "");
+        Assert.NotNull(await UpdateChecker.PrepareAsync(twoPart, CancellationToken.None));
     }
 }

@@ -129,7 +129,7 @@ internal static class Installer
             DeleteDirectory(backup);
 
             var replaced = new List<string>();   // ya movidas a la copia de seguridad
-            var written = new List<string>();    // ya copiadas, por si hay que deshacerlas
+            var written = new List<string>();    // ya copiadas o a medias, por si hay que deshacerlas
             try
             {
                 foreach (var entry in zip.Entries)
@@ -149,8 +149,8 @@ internal static class Installer
                     }
 
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                    entry.ExtractToFile(path, overwrite: false);
                     written.Add(path);
+                    entry.ExtractToFile(path, overwrite: false);
                 }
             }
             catch (Exception)
