@@ -94,11 +94,11 @@ internal static class Installation
 
         // BaseDirectory ends with a backslash, so it is trimmed before the case-insensitive
         // comparison with the install folder.
-        bool freshInstall = string.Equals(AppContext.BaseDirectory.TrimEnd('\\'),
+        bool runsFromInstallDir = string.Equals(AppContext.BaseDirectory.TrimEnd('\\'),
             InstallLayout.InstallDir, StringComparison.OrdinalIgnoreCase);
         if (!quiet)
             MessageBox.Show(Loc.T("uninstall.done"), "DalsaRel", MessageBoxButton.OK, MessageBoxImage.Information);
-        if (freshInstall)
+        if (runsFromInstallDir)
         {
             // Un proceso aparte borra la carpeta cuando el ejecutable ya no está abierto; el
             // mensaje va antes, así este proceso termina en cuanto arranca la limpieza.

@@ -33,16 +33,16 @@ public sealed record UpdateManifest(Version Version, string Notes, UpdateFile? I
         var notes = "";
         // Notes may be a plain string or an object keyed by language; the current language wins,
         // then "en", and anything else becomes empty.
-        if (root.TryGetProperty("notes", out var noteish))
-            notes = noteish.ValueKind is not JsonValueKind.Object ? noteish.GetString() ?? ""
-                  : (noteish.TryGetProperty(Loc.Language, out var lang) ? lang.GetString()
-                  : noteish.TryGetProperty("en", out var en) ? en.GetString() : null)
+        if (root.TryGetProperty("notes", out var notesElement))
+            notes = notesElement.ValueKind is not JsonValueKind.Object ? notesElement.GetString() ?? ""
+                  : (notesElement.TryGetProperty(Loc.Language, out var lang) ? lang.GetString()
+                  : notesElement.TryGetProperty("en", out var en) ? en.GetString() : null)
                     ?? "";
         var package = Entry(root, "package", location);
         // The package base is read even if Entry rejected the package block, so PackageBase can be
         // set while Package is null; a block that is not an object has no base.
-        var base_ = root.TryGetProperty("package", out var block) && block.ValueKind is JsonValueKind.Object && block.TryGetProperty("base", out var baseId) ? baseId.GetString() ?? "" : "";
-        return new UpdateManifest(version, notes.Trim(), Entry(root, "installer", location), package, base_);
+        var packageBase = root.TryGetProperty("package", out var block) && block.ValueKind is JsonValueKind.Object && block.TryGetProperty("base", out var baseId) ? baseId.GetString() ?? "" : "";
+        return new UpdateManifest(version, notes.Trim(), Entry(root, "installer", location), package, packageBase);
 
         static UpdateFile? Entry(JsonElement root, string name, Uri? location)
         {
@@ -147,10 +147,10 @@ public static class UpdateChecker
         // Equal or older versions never download anything.
         if (manifest.Version <= AppEnvironment.Version) return null;
         // Hay Paquete para la misma base → es una actualización pequeña
-        var base_ = AppEnvironment.BaseId;
+        var baseId = AppEnvironment.BaseId;
         // The small package applies only when this install reports a non-empty base id that
         // exactly matches the manifest's base; otherwise the full installer is used.
-        var small = manifest.Package is not null && base_.Length > 0 && manifest.PackageBase == base_;
+        var small = manifest.Package is not null && baseId.Length > 0 && manifest.PackageBase == baseId;
         var file = small ? manifest.Package : manifest.Installer;
         if (file is null) return null;
         var version = manifest.Version.ToString(manifest.Version.Build < 0 ? 2 : 3);
@@ -297,14 +297,14 @@ public static class UpdateChecker
     {
         try
         {
-            var explicitBase = new List<string>();
+            var arguments = new List<string>();
             string executable;
             // The installer runs itself silently; a package needs a separate updater executable
             // that applies the zip.
             if (update.Kind == UpdateKind.Installer)
             {
                 executable = update.FilePath;
-                explicitBase.Add("/S");
+                arguments.Add("/S");
             }
             else
             {
@@ -318,20 +318,20 @@ public static class UpdateChecker
                     if (entry is not null) entry.ExtractToFile(executable, overwrite: true);
                     else File.Copy(Path.Combine(AppContext.BaseDirectory, "DalsaRel-Actualizador.exe"), executable, overwrite: true);
                 }
-                explicitBase.Add("/update");
-                explicitBase.Add(update.FilePath);
+                arguments.Add("/update");
+                arguments.Add(update.FilePath);
             }
             // The current process id lets the updater wait until this process exits and releases
             // its files.
-            explicitBase.Add("/wait:" + Environment.ProcessId);
-            if (relaunch) explicitBase.Add("/relaunch");
+            arguments.Add("/wait:" + Environment.ProcessId);
+            if (relaunch) arguments.Add("/relaunch");
 
             var startInfo = new ProcessStartInfo(executable)
             {
                 UseShellExecute = false,
                 WorkingDirectory = InstallLayout.UpdatesDir,
             };
-            foreach (var argument in explicitBase)
+            foreach (var argument in arguments)
             {
                 // ArgumentList quotes each item, so paths with spaces reach the updater as single
                 // arguments.
@@ -357,15 +357,15 @@ public static class UpdateChecker
         // Without an update mutex there is nothing to defer, and the launch proceeds.
         if (!Mutex.TryOpenExisting(InstallLayout.UpdateMutexName, out var probe)) return false;
         probe.Dispose();
-        string? arming = null;
+        string? pending = null;
         try
         {
             Directory.CreateDirectory(InstallLayout.PendingLaunchesDir);
             var id = Guid.NewGuid().ToString("N");
             // A random name keeps simultaneous launches from overwriting each other's pending
             // arguments.
-            arming = Path.Combine(InstallLayout.PendingLaunchesDir, id + ".args");
-            File.WriteAllLines(arming, args);
+            pending = Path.Combine(InstallLayout.PendingLaunchesDir, id + ".args");
+            File.WriteAllLines(pending, args);
             // Se vuelve a mirar el mutex: si ya se liberó, la petición se anula y se
             // arranca como siempre.
             if (Mutex.TryOpenExisting(InstallLayout.UpdateMutexName, out var current))
@@ -375,8 +375,8 @@ public static class UpdateChecker
             }
             // Renaming first makes the withdrawal fail with FileNotFoundException if the updater
             // already took the file, which the handler below treats as accepted.
-            File.Move(arming, arming + ".anulado");
-            File.Delete(arming + ".anulado");
+            File.Move(pending, pending + ".anulado");
+            File.Delete(pending + ".anulado");
             return false;
         }
         catch (FileNotFoundException)
