@@ -139,12 +139,12 @@ public static class SettingsStore
         // Merge runs before the upgrade, so defaults inserted here are also renamed and reordered
         // by it.
         MergeDefaultPresets(settings);
-        if (settings.DefaultsVersion < 4)
+        if (settings.DefaultsVersion < DefaultPresets.Version)
         {
             UpgradeDefaultPresets(settings);
             // Bumped here so the upgrade runs once; later loads skip it until the threshold is
             // raised.
-            settings.DefaultsVersion = 4;
+            settings.DefaultsVersion = DefaultPresets.Version;
         }
         DefaultPresets.Localize(settings.Presets);
         return settings;

@@ -309,14 +309,14 @@ public static class UpdateChecker
             else
             {
                 // Una COPIA. Nunca esta carpeta: el actualizador se pisaria a si mismo.
-                executable = Path.Combine(InstallLayout.UpdatesDir, "DalsaRel-Actualizador.exe");
+                executable = Path.Combine(InstallLayout.UpdatesDir, InstallLayout.UpdaterExe);
                 using (var zip = ZipFile.OpenRead(update.FilePath))
                 {
-                    var entry = zip.GetEntry("DalsaRel-Actualizador.exe");
+                    var entry = zip.GetEntry(InstallLayout.UpdaterExe);
                     // The updater comes from the zip when present so the new one applies the
                     // update; otherwise the installed copy is used.
                     if (entry is not null) entry.ExtractToFile(executable, overwrite: true);
-                    else File.Copy(Path.Combine(AppContext.BaseDirectory, "DalsaRel-Actualizador.exe"), executable, overwrite: true);
+                    else File.Copy(Path.Combine(AppContext.BaseDirectory, InstallLayout.UpdaterExe), executable, overwrite: true);
                 }
                 arguments.Add("/update");
                 arguments.Add(update.FilePath);
