@@ -392,13 +392,12 @@ internal static class SingleInstance
 
                 // Each connection is read on its own task, so the loop can wait for the next
                 // client right away.
-                var current = connection;
                 _ = Task.Run(
                         async () =>
                         {
                             try
                             {
-                                await using var pipe = current;
+                                await using var pipe = connection;
                                 using var buffer = new MemoryStream();
                                 // CancellationToken.None is used so a message that has already
                                 // been accepted is read to the end even after Stop.

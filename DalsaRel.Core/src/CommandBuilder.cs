@@ -146,7 +146,6 @@ public static class CommandBuilder
             cmd.GpuUnavailable = gpu is null;
         }
 
-        string encoder;
         if (gpu is not null)
         {
             AddGpuEncoder(a, gpu, crf, speedIdx, tenBit);
@@ -155,8 +154,7 @@ public static class CommandBuilder
         }
         else
         {
-            encoder = AddCpuEncoder(a, p, ext, crf, speedIdx, tenBit);
-            cmd.VideoEncoder = encoder;
+            cmd.VideoEncoder = AddCpuEncoder(a, p, ext, crf, speedIdx, tenBit);
         }
 
         if (p.VideoCodec == VideoCodec.Hevc && IsMovFamily(ext))

@@ -448,7 +448,7 @@ internal static class Installer
     {
         try
         {
-            using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")!;
+            using Stream? stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip");
             if (stream is null) return;
             using var zip = new ZipArchive(stream, ZipArchiveMode.Read);
             var entry = zip.GetEntry($"legal/terms.{SetupText.Language}.html")
