@@ -5,12 +5,12 @@ using DalsaRel.Core;
 
 namespace DalsaRel.App;
 /// <summary>
-/// App.xaml 的互動邏輯
+/// Interaction logic for App.xaml
 /// </summary>
 public partial class App : Application
 {
     /// <summary>
-    /// Nothing in this file reads or sets this flag.
+    /// Set when the app should start again (a language change); Program reads it once the window closes.
     /// </summary>
     public static bool RestartRequested { get; set; }
 
@@ -28,7 +28,7 @@ public partial class App : Application
         };
     }
 
-    /// <summary>追加一筆錯誤到設定資料夾的 errores.log（最佳努力：寫入失敗就算了）。</summary>
+    /// <summary>Appends an error to errores.log in the settings folder (best effort: a failed write is ignored).</summary>
     public static void LogError(Exception ex)
     {
         try

@@ -24,7 +24,7 @@ internal class Program
 internal static class Cli
 {
     /// <summary>
-    /// IProgress без привязки к контексту синхронизации: обработчик вызывается сразу и сам выводит прогресс в консоль.
+    /// IProgress without a synchronization context: the handler runs at once and writes the progress to the console.
     /// </summary>
     private sealed class SyncProgress<T>(Action<T> handler) : IProgress<T>
     {
@@ -141,7 +141,7 @@ internal static class Cli
         if (preset is null) throw new ArgumentException(Loc.T("cli.needPreset"));
         if (expanded.Count == 0) throw new ArgumentException(Loc.T("cli.noFiles"));
 
-        // Сначала кэш из настроек; детект железа - только если кэш не подходит к этому ffmpeg.
+        // The cached GPU check from the settings first; hardware is detected only when the cache does not fit this ffmpeg.
         var cached = ffmpeg is not null && settings.HardwareCache?.Matches(ffmpeg) == true
             ? new HardwareCaps(settings.HardwareCache.Encoders)
             : null;
@@ -173,7 +173,7 @@ internal static class Cli
         // and report CANCEL instead of being killed.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
 
-        // По одной задаче - прогресс на одной строке; при параллельной работе или перенаправленном выводе он отключается и выводятся только итоги.
+        // One file at a time shows progress on one line; in parallel or with redirected output it is off and only the results are printed.
         bool showLiveProgress = parallel == 1 && !Console.IsOutputRedirected;
         // Clamped to at least 1: a zero or negative --jobs value would otherwise create a
         // semaphore that never admits any task.
